@@ -1,0 +1,48 @@
+namespace Mobile
+{
+    using System;
+    using System.ComponentModel;
+    using System.Drawing;
+    using System.Web;
+    using System.Web.SessionState;
+    using System.Web.UI.MobileControls;
+
+    /// <summary>
+    /// Summary description for AppErr.
+    /// </summary>
+    public class AppErr : System.Web.UI.MobileControls.MobilePage
+    {
+        protected System.Web.UI.MobileControls.Link Link1;
+        protected System.Web.UI.MobileControls.Image Image1;
+        protected System.Web.UI.MobileControls.Label Label1;
+        protected System.Web.UI.MobileControls.Label Label2;
+        protected System.Web.UI.MobileControls.Form Form1;
+
+        private void Page_Load(object sender, EventArgs e)
+        {
+            string sServerName = Request.ServerVariables["SERVER_NAME"];
+            string sURL = Request.ServerVariables["URL"];
+            this.Link1.NavigateUrl = "http://" + sServerName + sURL;
+        }
+
+        #region Web Form Designer generated code
+        override protected void OnInit(EventArgs e)
+        {
+            //
+            // CODEGEN: This call is required by the ASP.NET Web Form Designer.
+            //
+            InitializeComponent();
+            base.OnInit(e);
+        }
+
+        /// <summary>
+        /// Required method for Designer support - do not modify
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            this.Load += new System.EventHandler(this.Page_Load);
+        }
+        #endregion
+    }
+}
