@@ -38,7 +38,7 @@ namespace Mobile {
 		private byte[]	m_btTextBlock;
 		private uint	m_dwDlgID;
 		private String  m_sErrMsg;
-        private static String  m_sLogDir;
+        private static String  m_sLogDir = "";
         private static string[] m_sTempFiles;
 
 		public static void LogString(String str){
@@ -50,7 +50,7 @@ namespace Mobile {
 				sDir = m_sLogDir;
 			else
 				sDir = LOG_DIR;
-			sFile = sDir + " \\" + FILE_NAME;
+			sFile = sDir + "\\" + FILE_NAME;
 			
 			bool isError = false;
 
@@ -119,7 +119,7 @@ namespace Mobile {
 				sDir = m_sLogDir;
 			else
 				sDir = LOG_DIR;
-			sFile = sDir + " \\" + FILE_NAME_ERR;
+			sFile = sDir + "\\" + FILE_NAME_ERR;
 			
 			if (File.Exists(sFile))
 				sw = File.AppendText(sFile);
@@ -167,7 +167,7 @@ namespace Mobile {
 					case (int) CtrlType.CT_LABEL:
 						if (( controls[i].dwFlags1 & (int) ControlFlag.CF1_EVENTFLAG) == (int) ControlFlag.CF1_EVENTFLAG) {
 							if ( controls[i].sText.Length > 0 && controls[i].sText[0] == '@' ) {
-								Link linkX = new Link();
+								System.Web.UI.MobileControls.Link linkX = new System.Web.UI.MobileControls.Link();
 								String s = controls[i].sText;
 								s = s.Substring(1);// Skip start-char
 								linkX.EnableViewState = false;
@@ -269,12 +269,12 @@ namespace Mobile {
 						textX.Text = CvtAnsiToString.StripCRLF(controls[i].sText);
 						textX.BreakAfter = ((controls[i].dwFlags1 & (int) ControlFlag.CF1_NO_BREAK) != (int) ControlFlag.CF1_NO_BREAK);
 						if ( controls[i].nType != (int) CtrlType.CT_PASSWATTERDOWN )
-							textX.Size = controls[i].cx / 8;
+							textX.Size = controls[i].Width / 8;
 						else 
 						if ( System.Web.UI.MobileControls.Adapters.HtmlPageAdapter.DeviceQualifies(System.Web.HttpContext.Current ))
-							textX.Size = 10000 +  controls[i].cx / 4;
+							textX.Size = 10000 +  controls[i].Width / 4;
 						else
-							textX.Size = controls[i].cx / 8;
+							textX.Size = controls[i].Width / 8;
 						HandleFont(controls[i], textX.Font);
 						if ( ( controls[i].dwFlags1 & (int) ControlFlag.CF1_EVENTFLAG) == (int) ControlFlag.CF1_EVENTFLAG)
 							textX.Password = true;
@@ -385,7 +385,7 @@ namespace Mobile {
 		private WtsColor FindColor(int id) {
 			if ( m_colors != null ) {
 				for ( int i=0; i<m_colors.Length; i++ ) {
-					if ( id == m_colors[i].id )
+					if ( id == m_colors[i].ColorId )
 						return m_colors[i];
 				}
 			}
@@ -395,7 +395,7 @@ namespace Mobile {
 		private WtsFont	FindFont(int id) {
 			if ( m_fonts != null ) {
 				for ( int i=0; i<m_fonts.Length; i++ ) {
-					if ( id == m_fonts[i].id )
+					if ( id == m_fonts[i].FontId )
 						return m_fonts[i];
 				}
 			}
@@ -468,12 +468,12 @@ namespace Mobile {
 			System.Drawing.Color color;
 			WtsColor fc = null;
 			if (bForeColor){
-				if (c.nClrf > 0)
-					fc = FindColor(c.nClrf);
+				if (c.ForeColorIndex > 0)
+					fc = FindColor(c.ForeColorIndex);
 			} 
 			else{
-				if (c.nClrb > 0)
-					fc = FindColor(c.nClrb);
+				if (c.BackColorIndex > 0)
+					fc = FindColor(c.BackColorIndex);
 			}
 
 			if (fc != null) 
@@ -490,7 +490,7 @@ namespace Mobile {
 			tmpBlock = new byte[m_nTextLen];
 			if ( m_nOffset != 0 )
 				PackStruct.MemCopy(m_btTextBlock, 0, tmpBlock, 0, m_nOffset);
-			PackStruct.MemCopy(CvtAnsiToString.Cvt(sText.ToCharArray()), 0, tmpBlock, m_nOffset, sText.Length);
+			PackStruct.MemCopy(CvtAnsiToString.ToBytes(sText.ToCharArray()), 0, tmpBlock, m_nOffset, sText.Length);
 			m_nOffset = m_nTextLen;
 			m_btTextBlock = tmpBlock;
 			return nOffset;
@@ -652,7 +652,7 @@ namespace Mobile {
 					n++;
 				byte[] b = new byte [n];
 				PackStruct.MemCopy(btTexts, nTextOffset, b, 0, n);
-				m_controls[iSlot].sText = CvtAnsiToString.StripCRLF(CvtAnsiToString.Cvt(b));
+				m_controls[iSlot].sText = CvtAnsiToString.StripCRLF(CvtAnsiToString.ToText(b));
 				switch ( m_controls[iSlot].nType ) {
 				case (int) CtrlType.CT_LABEL:
 					if ( (m_controls[iSlot].dwFlags1 & (int) ControlFlag.CF1_EVENTFLAG) == (int) ControlFlag.CF1_EVENTFLAG) {
@@ -799,7 +799,7 @@ namespace Mobile {
 			
 			int i = 0;
 			for ( ; i<ctrls.Length; i++ ) {
-				if ( (iSlot = FindCtrlID(ctrls[i].nCtrlID)) != -1) {
+				if ( (iSlot = FindCtrlID(ctrls[i].ControlId)) != -1) {
 					if ( ctrls[i].nTextOffset >= 0 )
 						SetItemText(iSlot, ctrls[i].nTextOffset, btTexts);
 					SetItemState(ctrls[i], iSlot);
@@ -865,10 +865,10 @@ namespace Mobile {
 			ProtoFld pf = new ProtoFld();
 			Event ev = new Event();
 			int n = -1;
-			pf.dwDlgID = m_dwDlgID ;
+			pf.DialogId = m_dwDlgID ;
 			ev.uiMsg = iMsg;
-			ev.wp = wp;
-			ev.lp = lp;
+			ev.WParam = wp;
+			ev.LParam = lp;
 			if (m_c.Event(p.MakeControlPacket(pf, ev, m_controls, m_btTextBlock)))
 				n = ParseEventResults(m_c.m_btResult);
 			else {

@@ -74,7 +74,7 @@ namespace Wts.Connect
 			byte [] bt;
 			string sLen = btSend.Length.ToString();
 			sLen = sLen.PadLeft(HEADER_SIZE, '0');
-			bt = Wts.MemOp.CvtAnsiToString.Cvt(sLen.ToCharArray());
+			bt = Wts.MemOp.CvtAnsiToString.ToBytes(sLen.ToCharArray());
 			bt[0] = (byte)0x02;
 			Wts.MemOp.PackStruct.MemCopy(bt, 0, btNew, 0, bt.Length);
 			Wts.MemOp.PackStruct.MemCopy(btSend, 0, btNew, HEADER_SIZE, btSend.Length);
@@ -133,7 +133,7 @@ namespace Wts.Connect
 					byte [] btLen = new byte [25];
 					Wts.MemOp.PackStruct.MemCopy(btRes, 1, btLen, 0, HEADER_SIZE);
 					for (int i=0; i<btLen.Length; i++) if (btLen[i] < '0' || btLen[i] > '9') btLen[i] = 0x00; // Ta bort dirt.
-					sLen = Wts.MemOp.CvtAnsiToString.Cvt(btLen);
+					sLen = Wts.MemOp.CvtAnsiToString.ToText(btLen);
 					nLen = System.Convert.ToInt32(sLen);
 					bFirst = false;
 				}
@@ -152,7 +152,7 @@ namespace Wts.Connect
 		{
 			byte [] btFile = new byte [260];
 			Wts.MemOp.PackStruct.MemCopy(btResult, 88, btFile, 0, 260);
-			return Wts.MemOp.CvtAnsiToString.Cvt(btFile);
+			return Wts.MemOp.CvtAnsiToString.ToText(btFile);
 		}
 
 		private bool IsInsideDir(string sBase, string sComplete)
@@ -246,7 +246,7 @@ namespace Wts.Connect
 			if (pAns.nCtrlCurr != 0) target = "";
 			byte [] btTarget = new byte [target.Length + 1];
 
-			Wts.MemOp.PackStruct.MemCopy(Wts.MemOp.CvtAnsiToString.Cvt(target.ToCharArray()), 0, btTarget, 0, target.Length);
+			Wts.MemOp.PackStruct.MemCopy(Wts.MemOp.CvtAnsiToString.ToBytes(target.ToCharArray()), 0, btTarget, 0, target.Length);
 
 			Wts.MemOp.PackStruct.MemCopy(btProtoFld, 0, btAns, 0, 80);
 			Wts.MemOp.PackStruct.MemCopy(btTarget, 0, btAns, 80, btTarget.Length);
@@ -385,7 +385,7 @@ namespace Wts.Connect
 
 				client.Close();
 
-				string responseData = Wts.MemOp.CvtAnsiToString.Cvt(data);
+				string responseData = Wts.MemOp.CvtAnsiToString.ToText(data);
 
 				nRetPort = System.Convert.ToInt32(responseData);
 			}
@@ -550,7 +550,7 @@ namespace Wts.Connect
 			if (pf.nControls > 0) 
 			{
 				m_controls = pconv.GetControls(pf, m_btResult);
-				m_dwDlgID = pf.dwDlgID;
+				m_dwDlgID = pf.DialogId;
 			}
 			return true;
 		}

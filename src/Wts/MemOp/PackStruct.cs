@@ -134,7 +134,7 @@ namespace Wts.MemOp
 			{
 				if (controls[i].bModified)
 				{
-					cd.ControlId = controls[i].ControlId;
+					cd.ControlId = controls[i].nCtrlID;
 					cd.nTextOffset = controls[i].nTextOffset;
 					cd.dwState = MAKELONG((ushort) controls[i].dwStateLow, (ushort)controls[i].dwStateHigh);
 					MemCopy(cd.ToByte(), 0, bc, offs, Structs.ControlData.STRUCT_SIZE);

@@ -9,7 +9,7 @@ namespace Wts.Structs
 		public const int STRUCT_SIZE = 30;
 		public Int16 nType = 0;
 		public UInt32 nParentID = 0;
-		public Int16 ControlId = 0;
+		public Int16 nCtrlID = 0;
 		public Int16 X = 0;
 		public Int16 Y = 0;
 		public Int16 Width = 0;
@@ -30,10 +30,10 @@ namespace Wts.Structs
 		public int nCurSel = -1;
 
 		// pekare efter mobilspecifika kontroller
-		public TextBox TextBoxControl;
-		public Label LabelControl;
-		public TextView TextViewControl;
-		public Command CommandButton;
+		public TextBox t;
+		public Label l;
+		public TextView tv;
+		public Command pb;
 		public List list;
 		public Image image;
 		public PhoneCall phone;
@@ -52,7 +52,7 @@ namespace Wts.Structs
 				ix += 2;
 				*(Int32*)(pb+ix) = (Int32) nParentID;
 				ix += 4;
-				*(Int16*)(pb+ix) = ControlId;
+				*(Int16*)(pb+ix) = nCtrlID;
 				ix += 2;
 				*(Int16*)(pb+ix) = X;
 				ix += 2;
@@ -85,7 +85,7 @@ namespace Wts.Structs
 				ix += 2;
 				nParentID = *(UInt32*)(pb + ix);
 				ix += 4;
-				ControlId = *(Int16*)(pb + ix);
+				nCtrlID = *(Int16*)(pb + ix);
 				ix += 2;
 				X = *(Int16*)(pb + ix);
 				ix += 2;

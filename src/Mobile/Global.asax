@@ -1,0 +1,1 @@
+<%@ Application Inherits="Mobile.Global" Language="C#" %>

@@ -1,0 +1,5 @@
+<%@ Page Language="C#" Inherits="Mobile.Link" AutoEventWireup="false" %>
+<html>
+<body>
+</body>
+</html>
