@@ -55,6 +55,7 @@ namespace Mobile
 			TerminalPage.ErrorString(exc.Message);
 			TerminalPage.ErrorString(exc.Source);
 			TerminalPage.ErrorString(exc.StackTrace);
+			Server.ClearError();
 			Server.Transfer("AppErr.aspx");
 		}
 
