@@ -1,7 +1,7 @@
 <%@ Page Language="C#" Inherits="Mobile.SysErr" AutoEventWireup="false" %>
 <%@ Register TagPrefix="mobile" Namespace="System.Web.UI.MobileControls" Assembly="MobileControls" %>
 <html>
-<head><meta name="viewport" content="width=device-width"/><title>Systemfel</title></head>
+<head><meta charset="utf-8"/><meta name="viewport" content="width=device-width"/><title>Systemfel</title></head>
 <body>
 <mobile:Form id="Form1" runat="server">
 	<mobile:Image id="Image1" runat="server" AlternateText="Systemfel" />
