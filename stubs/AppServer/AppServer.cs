@@ -171,12 +171,19 @@ namespace AppServer
 			new Thread(() => {
 				while (true)
 				{
-					using (TcpClient c = portServer.AcceptTcpClient())
+					try
 					{
-						NetworkStream s = c.GetStream();
-						ReadFull(s, 10);
-						byte[] b = Encoding.ASCII.GetBytes(nEnginePort.ToString());
-						s.Write(b, 0, b.Length);
+						using (TcpClient c = portServer.AcceptTcpClient())
+						{
+							NetworkStream s = c.GetStream();
+							ReadFull(s, 10);
+							byte[] b = Encoding.ASCII.GetBytes(nEnginePort.ToString());
+							s.Write(b, 0, b.Length);
+						}
+					}
+					catch (IOException e)
+					{
+						Log("portserver: " + e.Message);
 					}
 				}
 			}) { IsBackground = true }.Start();
@@ -228,7 +235,14 @@ namespace AppServer
 				using (c)
 				{
 					NetworkStream s = c.GetStream();
-					WriteFrame(s, Handle(ReadFrame(s), s), 0);
+					byte[] ans = Handle(ReadFrame(s), s);
+					if (ans != null)
+						WriteFrame(s, ans, 0);
+					else
+					{
+						c.Client.LingerState = new LingerOption(true, 0);	// Bryt förbindelsen (RST) utan svar
+						c.Client.Dispose();
+					}
 				}
 			}
 			catch (Exception e)
@@ -415,6 +429,8 @@ namespace AppServer
 						return Error(a[1]);
 					case "close":
 						return new Packet(ProtoFld.CODE_QUIT).ToBytes();
+					case "reset":
+						return null;
 					case "load":
 						string[] l = a[1].Split(':');
 						byte[] b = new byte[LoadDesc.STRUCT_SIZE];

@@ -3,7 +3,8 @@
 #   color id röd grön blå
 #   TYP id förälder flaggor(hex) typsnitt förgrund bakgrund bredd [nyckel=värde ...] [on=åtgärd] | text
 # Nycklar: items=a;b (_ blir mellanslag), sel=n, checked, numeric, max=n.
-# Åtgärder vid WM_COMMAND: echo:id, hide:id, load:program:flaggor, error:meddelande, close.
+# Åtgärder vid WM_COMMAND: echo:id, hide:id, load:program:flaggor, error:meddelande, close,
+# reset (bryter förbindelsen utan svar).
 # $ARGS och $BACK i en text ersätts vid WM_INITDIALOG med argumenten och wParam.
 font 1 200 2 Arial
 font 2 60 4 Courier New
@@ -39,4 +40,5 @@ PUSH 53 0 0 0 0 0 80 on=load:meny.d:0 | Meny
 PUSH 54 0 0 0 0 0 80 on=load:info.d:4096 | Info
 PUSH 55 0 0 0 0 0 80 on=error:Kunden finns inte | Fel
 PUSH 56 0 0 0 0 0 80 on=close | Stäng
+PUSH 57 0 0 0 0 0 80 on=reset | Bryt
 TEXT 90 0 0 0 0 0 200 | Inget skickat
