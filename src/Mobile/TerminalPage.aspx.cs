@@ -59,7 +59,7 @@ namespace Mobile {
 			else{
 				DirectoryInfo di = new DirectoryInfo(sDir);
 				if (!di.Exists)
-					di.Create();
+					{ di.Create(); di.Refresh(); }
 				if (di.Exists)
 					sw = File.CreateText(sFile);           
 				else
@@ -126,7 +126,7 @@ namespace Mobile {
 			else{
 				DirectoryInfo di = new DirectoryInfo(sDir);
 				if (!di.Exists)
-					di.Create();
+					{ di.Create(); di.Refresh(); }
 				if (di.Exists)
 					sw = File.CreateText(sFile);		
 				else 
@@ -1178,6 +1178,7 @@ namespace Mobile {
 					MakeControls(m_controls );
 					ExecuteEvent(WM_INITDIALOG, (bBack ? 0 : 1) , 0);
 					CheckLinkClick();
+					CheckImageClick();
 				}
 				else
 					MakeErrPage(m_c.m_sErrMsg);

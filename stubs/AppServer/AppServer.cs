@@ -431,6 +431,21 @@ namespace AppServer
 						return new Packet(ProtoFld.CODE_QUIT).ToBytes();
 					case "reset":
 						return null;
+					case "file":
+						string[] f = a[1].Split(':');
+						byte[] data = Packet.Ansi.GetBytes(String.Format("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"120\" height=\"20\"><text y=\"15\">Dialog {0}: {1}</text></svg>", nDlgId, d.sArgs));
+						Packet bc = new Packet(ProtoFld.CODE_PUTFILE);
+						Packet.Put32(bc.proto, 24, data.Length);
+						bc.Add(new byte[8]);
+						bc.Add(Packet.Str(f[0], 260));
+						bc.Add(data);
+						WriteFrame(s, bc.ToBytes(), FLAG_BLOCKCALL);
+						byte[] ans = ReadFrame(s);
+						Log(String.Format("fil {0}: resultat {1} {2}", f[0], I16(ans, 10), Text(ans, nBase, 260)));
+						if (I16(ans, 10) == 0)
+							AddControlData(p, Int32.Parse(f[1]), 0, 0, p.AddText(f[0] + ",Fil från servern"));
+						AddControlData(p, Int32.Parse(f[2]), 0, 0, p.AddText(String.Format("Fil {0}: resultat {1}", f[0], I16(ans, 10))));
+						break;
 					case "load":
 						string[] l = a[1].Split(':');
 						byte[] b = new byte[LoadDesc.STRUCT_SIZE];

@@ -4,7 +4,7 @@
 #   TYP id förälder flaggor(hex) typsnitt förgrund bakgrund bredd [nyckel=värde ...] [on=åtgärd] | text
 # Nycklar: items=a;b (_ blir mellanslag), sel=n, checked, numeric, max=n.
 # Åtgärder vid WM_COMMAND: echo:id, hide:id, load:program:flaggor, error:meddelande, close,
-# reset (bryter förbindelsen utan svar).
+# reset (bryter förbindelsen utan svar), file:namn:bild-id:text-id (skickar en fil till webbmappen).
 # $ARGS och $BACK i en text ersätts vid WM_INITDIALOG med argumenten och wParam.
 font 1 200 2 Arial
 font 2 60 4 Courier New
@@ -21,9 +21,12 @@ TEXT 6 0 0 0 0 0 200 | Rad ett<BR>Rad två
 TEXT 7 0 0 0 0 0 200 | Första raden\r\nAndra raden
 TEXT 8 0 800 0 0 0 200 | @Hjälp,mobile.htm
 TEXT 9 0 800 0 0 0 200 on=echo:90 | Klickbar text
+TEXT 12 0 800 0 0 0 200 | @Skicka via länk,Link.aspx?LID=50
 TEXT 10 0 1000 0 0 0 200 | 08-123 45 67
 TEXT 11 0 1000 0 0 0 200 | ring mig
 BITMAP 20 0 0 0 0 0 100 | bilder/logo.png,Logotyp
+BITMAP 21 0 2000 0 0 0 100 on=echo:90 | bilder/logo.png,Klickbar bild
+BITMAP 22 0 0 0 0 0 100 | bilder/logo.png,Ingen fil
 DATA 10000 0 0 0 0 0 160 |
 DATA 31 0 800 0 0 0 160 |
 DATA 32 0 0 0 0 0 80 numeric max=6 |
@@ -41,4 +44,6 @@ PUSH 54 0 0 0 0 0 80 on=load:info.d:4096 | Info
 PUSH 55 0 0 0 0 0 80 on=error:Kunden finns inte | Fel
 PUSH 56 0 0 0 0 0 80 on=close | Stäng
 PUSH 57 0 0 0 0 0 80 on=reset | Bryt
+PUSH 58 0 0 0 0 0 80 on=file:bild.svg:22:90 | Hämta fil
+PUSH 59 0 0 0 0 0 80 on=file:..\x.svg:22:90 | Hämta fil utanför
 TEXT 90 0 0 0 0 0 200 | Inget skickat

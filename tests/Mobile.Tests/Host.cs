@@ -19,7 +19,7 @@ namespace Mobile.Tests
 	{
 		public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
 		public readonly string Dir = Path.Combine(Path.GetTempPath(), "mobiltest-" + Guid.NewGuid().ToString("N"));
-		public readonly string Web, LogDir, AppLog, Addr;
+		public readonly string Web, LogDir, AppLog, Registry, Addr;
 		public readonly int AppPort = FreePort();
 		Process m_app, m_host;
 
@@ -28,12 +28,13 @@ namespace Mobile.Tests
 			Web = Path.Combine(Dir, "web");
 			LogDir = Path.Combine(Dir, "log");
 			AppLog = Path.Combine(Dir, "app.log");
+			Registry = Path.Combine(Dir, "registry");
 			Addr = "127.0.0." + new Random().Next(2, 250);
 			Copy(Path.Combine(Root, "src/Mobile"), Web);
 			Directory.CreateDirectory(LogDir);
 			File.WriteAllText(Path.Combine(Web, "settings.ini"), String.Format("inetaddr=127.0.0.1\nport={0}\nstartdlg=wlogin.d\nargs=test\nlogdir={1}\n", AppPort, LogDir));
 			StartAppServer();
-			m_host = Run("bash", Path.Combine(Root, "host/start.sh"), "NO_APP", "1", "HTTP_ADDR", Addr, "WEB_DIR", Web);
+			m_host = Run("bash", Path.Combine(Root, "host/start.sh"), "NO_APP", "1", "HTTP_ADDR", Addr, "WEB_DIR", Web, "MONO_REGISTRY_PATH", Registry);
 			for (int i = 0; i < 120 && !Ready(); i++)
 				Thread.Sleep(500);
 		}
@@ -127,13 +128,14 @@ namespace Mobile.Tests
 		public const string DESKTOP = "Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0 Safari/537.36";
 		readonly HttpClient m_http;
 		readonly string m_sBase;
+		public readonly CookieContainer Cookies = new CookieContainer();
 		public string Page = "";
 		public HttpStatusCode Status;
 
 		public Browser(Host host, string sUserAgent = PHONE)
 		{
 			m_sBase = "http://" + host.Addr + "/";
-			m_http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
+			m_http = new HttpClient(new HttpClientHandler { CookieContainer = Cookies });
 			m_http.DefaultRequestHeaders.Add("User-Agent", sUserAgent);
 		}
 

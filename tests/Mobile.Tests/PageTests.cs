@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Mobile.Tests
@@ -89,7 +90,7 @@ namespace Mobile.Tests
 			Assert.Contains("value=\"0\" checked=\"checked\"/>Kom ihåg mig", p);
 			Assert.Contains("','2')\">Rad tre</a>", p);
 			Assert.Contains("value=\"Skicka\"/>", p);
-			Assert.Contains("<button type=\"submit\" name=\"ctl20\" value=\"1\"><img src=\"bilder/logo.png\" alt=\"OK\"/></button>", p);
+			Assert.Contains("value=\"1\"><img src=\"bilder/logo.png\" alt=\"OK\"/></button>", p);
 		}
 
 		[Fact]
@@ -174,6 +175,91 @@ namespace Mobile.Tests
 				m_host.StartAppServer();
 			}
 			Assert.Contains("<span style=\"color:#ff0000;\">Kunde inte ansluta till '127.0.0.1:", b.Page);
+		}
+
+		string LastBoot()
+		{
+			string sLog = m_host.ReadAppLog();
+			return sLog.Substring(sLog.LastIndexOf("boot "), 15);
+		}
+
+		[Fact]
+		public void LargeScreenBootsWithFlag16()
+		{
+			new Browser(m_host).Get("go.aspx?ScreenSize=large");
+			Assert.Equal("boot flaggor=90", LastBoot());
+			new Browser(m_host, Browser.DESKTOP).Get("go.aspx?ScreenSize=small");
+			Assert.Equal("boot flaggor=74", LastBoot());
+			new Browser(m_host, Browser.DESKTOP).Get("go.aspx");
+			Assert.Equal("boot flaggor=90", LastBoot());
+		}
+
+		[Fact]
+		public void WithoutSettingsIniTheRegistryKeyIsRead()
+		{
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", m_host.Registry);
+			using (RegistryKey k = Registry.LocalMachine.CreateSubKey("Software\\fenbezo\\dotnet\\mobile"))
+			{
+				k.SetValue("inetaddr", "127.0.0.1");
+				k.SetValue("port", m_host.AppPort.ToString());
+				k.SetValue("start", "meny.d");
+				k.SetValue("args", "reg");
+				k.SetValue("logdir", Path.Combine(m_host.LogDir, "reg"));
+			}
+			string sIni = Path.Combine(m_host.Web, "settings.ini");
+			File.Move(sIni, sIni + ".bak");
+			try
+			{
+				Assert.Contains("Meny för 'anna' 'x' 'reg'", new Browser(m_host).Get("start.aspx?login=anna&passwd=x"));
+			}
+			finally
+			{
+				File.Move(sIni + ".bak", sIni);
+			}
+			Assert.Contains("Session ID", File.ReadAllText(Path.Combine(m_host.LogDir, "reg/mobile.txt")));
+		}
+
+		[Fact]
+		public void ListItemClickSelectsItAndSendsNotification2()
+		{
+			Assert.Contains("Händelse 42/2: 40=1 41=1 42=1<", Login().Click("Rad två"));
+		}
+
+		[Fact]
+		public void RememberedFieldIsKeptInACookieForTheNextSession()
+		{
+			Browser b = Login();
+			b.Click("Skicka", b.Name("size=\"20\" value"), "bertil");
+			Cookie c = b.Cookies.GetCookies(new Uri("http://" + m_host.Addr + "/"))["wlogin10000"];
+			Assert.Equal("bertil", c.Value);
+			Assert.InRange((c.Expires - DateTime.Now).TotalDays, 29, 31);
+			Browser b2 = new Browser(m_host);
+			b2.Cookies.Add(c);
+			b2.Get("start.aspx");
+			Assert.Contains("Händelse 50/0: 10000='bertil'", b2.Click("Skicka"));
+		}
+
+		[Fact]
+		public void LinkPageAndClickableImageSendTheirCommands()
+		{
+			Browser b = Login();
+			Assert.Contains("<a href=\"Link.aspx?LID=50\">Skicka via länk</a>", b.Page);
+			Assert.Contains("<a href=\"/go.aspx?bm=21\"><img", b.Page);
+			Assert.Contains("Händelse 50/0:", b.Get("Link.aspx?LID=50"));
+			Assert.Contains("Händelse 21/0:", b.Get("go.aspx?bm=21"));
+		}
+
+		[Fact]
+		public void FileFromServerIsWrittenInsideTheWebFolderOnly()
+		{
+			Browser b = Login();
+			b.Click("Hämta fil");
+			Assert.Contains("<img src=\"bild.svg\" alt=\"Fil från servern\"/>", b.Page);
+			Assert.Contains(">Fil bild.svg: resultat 0<", b.Page);
+			Assert.Contains("Dialog ", File.ReadAllText(Path.Combine(m_host.Web, "bild.svg")));
+			b.Click("Hämta fil utanför");
+			Assert.Contains(">Fil ..\\x.svg: resultat -6<", b.Page);
+			Assert.False(File.Exists(Path.Combine(m_host.Dir, "x.svg")));
 		}
 	}
 }

@@ -159,9 +159,8 @@ namespace Wts.Connect
 		{
 			try
 			{
-				string sFullBase = System.IO.Path.GetFullPath(sBase);
-				if (!sFullBase.EndsWith("\\")) sFullBase += "\\";
-				string sFull = System.IO.Path.GetFullPath(sComplete);
+				string sFullBase = System.IO.Path.GetFullPath(sBase.Replace('\\', '/')).TrimEnd('/', '\\') + System.IO.Path.DirectorySeparatorChar;
+				string sFull = System.IO.Path.GetFullPath(sComplete.Replace('\\', '/'));
 				return sFull.Length > sFullBase.Length
 					&& string.Compare(sFull, 0, sFullBase, 0, sFullBase.Length, true) == 0;
 			}
