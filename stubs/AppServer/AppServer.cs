@@ -25,7 +25,6 @@ namespace AppServer
 	/// <summary>Dialog: typsnitt, färger och kontroller ur programnamn.d.</summary>
 	class Dialog
 	{
-		public string sName;
 		public string sArgs;
 		public List<string[]> fonts = new List<string[]>();
 		public List<int[]> colors = new List<int[]>();
@@ -40,7 +39,6 @@ namespace AppServer
 		// "TYP id förälder flaggor typsnitt förgrund bakgrund bredd [nyckel=värde ...] [on=åtgärd] | text"
 		public Dialog(string sFile, string sArgs)
 		{
-			sName = Path.GetFileName(sFile);
 			this.sArgs = sArgs;
 			foreach (string sLine in File.ReadAllLines(sFile))
 			{
@@ -398,9 +396,8 @@ namespace AppServer
 			{
 				foreach (Ctrl c in d.ctrls)
 				{
-					int nState = c.keys.ContainsKey("hidden") ? ControlData.CTRL_HIDDEN : 0;
-					if (c.keys.ContainsKey("checked")) nState |= 1 << 16;
-					if (c.keys.ContainsKey("sel")) nState |= Int32.Parse(c.keys["sel"]) << 16;
+					int nState = c.keys.ContainsKey("checked") ? 1 << 16 : 0;
+					if (c.keys.ContainsKey("sel")) nState = Int32.Parse(c.keys["sel"]) << 16;
 					int nIntype = (c.keys.ContainsKey("numeric") ? ControlData.CTRL_NUMERIC : 0)
 						| (c.keys.ContainsKey("max") ? Int32.Parse(c.keys["max"]) << 4 : 0);
 					int nText = -1;
