@@ -438,10 +438,11 @@ namespace AppServer
 						bc.Add(data);
 						WriteFrame(s, bc.ToBytes(), FLAG_BLOCKCALL);
 						byte[] ans = ReadFrame(s);
-						Log(String.Format("fil {0}: resultat {1} {2}", f[0], I16(ans, 10), Text(ans, nBase, 260)));
-						if (I16(ans, 10) == 0)
+						int nResult = I16(ans, 10);		// nCtrlCurr: klientens resultatkod
+						Log(String.Format("fil {0}: resultat {1} {2}", f[0], nResult, Text(ans, nBase, 260)));
+						if (nResult == 0)
 							AddControlData(p, Int32.Parse(f[1]), 0, 0, p.AddText(f[0] + ",Fil från servern"));
-						AddControlData(p, Int32.Parse(f[2]), 0, 0, p.AddText(String.Format("Fil {0}: resultat {1}", f[0], I16(ans, 10))));
+						AddControlData(p, Int32.Parse(f[2]), 0, 0, p.AddText(String.Format("Fil {0}: resultat {1}", f[0], nResult)));
 						break;
 					case "load":
 						string[] l = a[1].Split(':');
