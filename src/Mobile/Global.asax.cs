@@ -9,7 +9,7 @@ namespace Mobile
 	/// </summary>
 	public class Global : System.Web.HttpApplication
 	{
-		public static CGlobal m_global;
+		public static CGlobal m_global { get { return (CGlobal) HttpContext.Current.Session["GLOBAL"]; } }
 
 		/// <summary>
 		/// Required designer variable.
@@ -28,7 +28,7 @@ namespace Mobile
 
 		protected void Session_Start(Object sender, EventArgs e)
 		{
-			m_global = new CGlobal();
+			Session["GLOBAL"] = new CGlobal();
 		}
 
 		protected void Application_BeginRequest(Object sender, EventArgs e)

@@ -6,6 +6,7 @@ using System.Web;
 using System.Web.UI.MobileControls;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 
 using Wts.Connect;
 using Wts.ScrMaster;
@@ -41,6 +42,7 @@ namespace Mobile {
         private static String  m_sLogDir = "";
         private static string[] m_sTempFiles;
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static void LogString(String str){
 			StreamWriter sw = null;
 			String sFile;
@@ -109,6 +111,7 @@ namespace Mobile {
             }
         }
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static void ErrorString(String str){
 			StreamWriter sw = null;
 			bool isError = false;
@@ -534,7 +537,7 @@ namespace Mobile {
 				if (sCookieName.Length > 0){
 					if ( Request.Cookies[sCookieName] != null ){
 						String val = Request.Cookies[sCookieName].Value;
-						c.t.Text = Server.HtmlEncode(val);
+						c.t.Text = val;
 					}
 				}
 			}
@@ -658,7 +661,8 @@ namespace Mobile {
 					if ( (m_controls[iSlot].dwFlags1 & (int) ControlFlag.CF1_EVENTFLAG) == (int) ControlFlag.CF1_EVENTFLAG) {
 						if (( m_controls[iSlot].dwFlags1 & (int) ControlFlag.CF1_LINK_BUTTON) == (int) ControlFlag.CF1_LINK_BUTTON) {
 							String s = m_controls[iSlot].sText;
-							s = s.Substring(1);// Skip start-char
+							if ( s.Length > 0 )
+								s = s.Substring(1);// Skip start-char
 							m_controls[iSlot].link.Text = SplitText(s, 1);
 							m_controls[iSlot].link.NavigateUrl = Server.HtmlEncode(SplitText(s, 2));
 						}
@@ -678,6 +682,10 @@ namespace Mobile {
 				case (int) CtrlType.CT_PUSHBUTTON:
 				case (int) CtrlType.CT_OWNERDRAWBUTTON:
 					m_controls[iSlot].pb.Text = m_controls[iSlot].sText;
+					if ( m_controls[iSlot].nType == (int) CtrlType.CT_OWNERDRAWBUTTON ) {
+						m_controls[iSlot].pb.ImageUrl = SplitText(m_controls[iSlot].sText, 1);
+						m_controls[iSlot].pb.Text = SplitText(m_controls[iSlot].sText, 2);
+					}
 					break;
 				case (int) CtrlType.CT_BOLDTEXT:
 				case (int) CtrlType.CT_PASSWATTERDOWN:
@@ -713,7 +721,7 @@ namespace Mobile {
 			if (m_controls[iSlot].nParentID != 0) {
 				int iParent;
 				if ((iParent = FindCtrlID ((int) m_controls[iSlot].nParentID)) != -1 )
-					return GetParentVisible(iParent, bDefVal);
+					return GetParentVisible(iParent, m_controls[iParent].bVisible);
 				else
 					bRet = m_controls[iSlot].bVisible;
 			}
@@ -921,29 +929,29 @@ namespace Mobile {
 					StreamReader sr = new StreamReader(sFileName);
 					String sLine;
 					while ((sLine = sr.ReadLine()) != null) {
-						sLine = sLine.ToLower();
+						String sKey = sLine.ToLower();
 						int n;
-						if ( sLine.IndexOf("inetaddr") >= 0 )
+						if ( sKey.IndexOf("inetaddr") >= 0 )
 							if ((n = sLine.IndexOf("=")) > 0) { 
 								sInetAddr = sLine.Substring(n+1); 
 								bInit = true;	
 							}
-						if ( sLine.IndexOf("port") >= 0 )
+						if ( sKey.IndexOf("port") >= 0 )
 							if ((n = sLine.IndexOf("=")) > 0) { 
 								nPort = Int32.Parse(sLine.Substring(n+1)); 
 								bInit = true;	
 							}
-						if ( sLine.IndexOf("startdlg") >= 0 )
+						if ( sKey.IndexOf("startdlg") >= 0 )
 							if ((n = sLine.IndexOf("=")) > 0) { 
 								sStartDlg = sLine.Substring(n+1); 
 								bInit = true;	
 							}
-						if ( sLine.IndexOf("args") >= 0 )
+						if ( sKey.IndexOf("args") >= 0 )
 							if ((n = sLine.IndexOf("=")) > 0) { 
 								sArgs = sLine.Substring(n+1); 
 								bInit = true;	
 							}
-						if ( sLine.IndexOf("logdir") >= 0 )
+						if ( sKey.IndexOf("logdir") >= 0 )
 							if ((n = sLine.IndexOf("=")) > 0) { 
 								m_sLogDir = sLine.Substring(n+1); 
 								bInit = true;	
@@ -999,6 +1007,7 @@ namespace Mobile {
 				Value = RK.GetValue("logdir");
 				if (Value != null)
 					m_sLogDir = Value.ToString();
+				RK.Close();
 			}
  		}
 

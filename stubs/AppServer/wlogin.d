@@ -38,7 +38,9 @@ PUSH 50 0 0 0 0 0 80 on=echo:90 | Skicka
 BITM3D 51 0 0 0 0 0 80 on=echo:90 | bilder/logo.png,OK
 TEXT 60 0 0 0 0 0 200 | Grupp
 TEXT 61 60 0 0 0 0 200 | I gruppen
+TEXT 62 61 0 0 0 0 200 | Längst in
 PUSH 52 0 0 0 0 0 80 on=hide:60 | Dölj gruppen
+PUSH 63 0 0 0 0 0 80 on=hide:61 | Dölj undergruppen
 PUSH 53 0 0 0 0 0 80 on=load:meny.d:0 | Meny
 PUSH 54 0 0 0 0 0 80 on=load:info.d:4096 | Info
 PUSH 55 0 0 0 0 0 80 on=error:Kunden finns inte | Fel

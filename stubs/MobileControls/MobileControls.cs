@@ -26,6 +26,35 @@ namespace System.Web.UI.MobileControls
 
 	public class MobilePage : Page
 	{
+		private const int VIEWSTATE_HISTORY = 6;
+
+		/// <summary>
+		/// Vytillståndet sparas i sessionen, som mobilsidornas (för de senaste sidorna): klienten får bara
+		/// sidans nummer. Monos SessionPageStatePersister är inte implementerad. Utan session (ett fel
+		/// innan sessionen lästs visar AppErr.aspx) ligger det i sidan.
+		/// </summary>
+		protected override void SavePageStateToPersistenceMedium(object state)
+		{
+			if (Context.Session != null)
+			{
+				int nPage = Session["__VSPAGE"] == null ? 1 : (int) Session["__VSPAGE"] + 1;
+				Session["__VSPAGE"] = nPage;
+				Session["__VS" + nPage % VIEWSTATE_HISTORY] = new Pair(nPage, state);
+				state = new Pair(nPage, null);
+			}
+			base.SavePageStateToPersistenceMedium(state);
+		}
+
+		protected override object LoadPageStateFromPersistenceMedium()
+		{
+			object state = base.LoadPageStateFromPersistenceMedium();
+			if (Context.Session == null)
+				return state;
+			object nPage = ((Pair) state).First;
+			Pair p = nPage == null ? null : Session["__VS" + (int) nPage % VIEWSTATE_HISTORY] as Pair;
+			return p != null && p.First.Equals(nPage) ? p.Second : null;
+		}
+
 		/// <summary>Sidans sökväg från webbplatsens rot, även efter Server.Transfer.</summary>
 		public string AbsoluteFilePath
 		{

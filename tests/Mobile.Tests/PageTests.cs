@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -43,6 +46,9 @@ namespace Mobile.Tests
 				Browser b = new Browser(m_host);
 				b.Get("go.aspx");
 				Assert.Contains("<span style=\"color:#ff0000;\">Kunde inte ansluta till '127.0.0.1:" + m_host.AppPort + "'.", b.Page);
+				string[] pages = new string[20];
+				Parallel.For(0, pages.Length, i => pages[i] = new Browser(m_host).Get("go.aspx"));
+				Assert.All(pages, s => Assert.Contains("Kunde inte ansluta till", s));
 			}
 			finally
 			{
@@ -70,6 +76,8 @@ namespace Mobile.Tests
 		public void BootRendersEveryControlType()
 		{
 			string p = Login().Page;
+			string sState = Regex.Match(p, "id=\"__VIEWSTATE\" value=\"([^\"]+)\"").Groups[1].Value;
+			Assert.DoesNotContain("'x'", Encoding.UTF8.GetString(Convert.FromBase64String(sState)));
 			Assert.Contains("boot flaggor=74 enhet=" + Browser.PHONE + "; 12x6 adress=127.0.0.1", m_host.ReadAppLog());
 			Assert.Contains("<span style=\"font-weight:bold;font-family:Arial;font-size:large;color:#0000a0;\">Välkommen</span><br/>", p);
 			Assert.Contains("<span style=\"font-style:italic;font-family:Courier New;font-size:small;color:#c80000;background-color:#ffffc8;\">Inloggad", p);
@@ -124,6 +132,10 @@ namespace Mobile.Tests
 			Assert.DoesNotContain(">Grupp<", b.Page);
 			Assert.DoesNotContain(">I gruppen<", b.Page);
 			Assert.Contains(">Välkommen<", b.Page);
+			b = Login();
+			b.Click("Dölj undergruppen");
+			Assert.DoesNotContain(">Längst in<", b.Page);
+			Assert.Contains(">Grupp<", b.Page);
 		}
 
 		[Fact]
@@ -237,6 +249,10 @@ namespace Mobile.Tests
 			b2.Cookies.Add(c);
 			b2.Get("start.aspx");
 			Assert.Contains("Händelse 50/0: 10000='bertil'", b2.Click("Skicka"));
+			Browser b3 = new Browser(m_host);
+			b3.Cookies.Add(new Cookie("wlogin10000", "a&b", "/", m_host.Addr));
+			b3.Get("start.aspx");
+			Assert.Contains("Händelse 50/0: 10000='a&b'", b3.Click("Skicka"));
 		}
 
 		[Fact]
@@ -247,6 +263,8 @@ namespace Mobile.Tests
 			Assert.Contains("<a href=\"/go.aspx?bm=21\"><img", b.Page);
 			Assert.Contains("Händelse 50/0:", b.Get("Link.aspx?LID=50"));
 			Assert.Contains("Händelse 21/0:", b.Get("go.aspx?bm=21"));
+			new Browser(m_host).Get("Link.aspx?LID=50");
+			Assert.Contains(">Inget skickat<", b.Get("go.aspx"));
 		}
 
 		[Fact]
