@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -49,6 +50,18 @@ namespace Mobile.Tests
 				string[] pages = new string[20];
 				Parallel.For(0, pages.Length, i => pages[i] = new Browser(m_host).Get("go.aspx"));
 				Assert.All(pages, s => Assert.Contains("Kunde inte ansluta till", s));
+				TcpListener l = new TcpListener(IPAddress.Loopback, m_host.AppPort);
+				l.Start();
+				Task t = Task.Run(() => {
+					using (TcpClient c = l.AcceptTcpClient())
+					{
+						c.GetStream().Read(new byte[10], 0, 10);
+						c.GetStream().Write(Encoding.ASCII.GetBytes("nej"), 0, 3);
+					}
+				});
+				Assert.Contains("<span style=\"color:#ff0000;\">Kunde läsas data från '127.0.0.1:" + m_host.AppPort + "'.", b.Get("go.aspx"));
+				t.Wait();
+				l.Stop();
 			}
 			finally
 			{

@@ -1,5 +1,10 @@
 using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
+using Wts.Connect;
 using Wts.MemOp;
 using Wts.Structs;
 using Xunit;
@@ -105,6 +110,31 @@ namespace Mobile.Tests
 			Assert.Equal(new byte[] { 0, 13, 10 }, new byte[] { b[1], b[14], b[15] });
 			new Wts.Crypt.Crypt("<crypt-key>".ToCharArray()).DoCrypt(b, b.Length, Wts.Crypt.Crypt.CR_DECRYPT);
 			Assert.Equal(plain, b);
+		}
+
+		[Fact]
+		public void ReplyLongerThanTheFirstReadIsReadToTheEnd()
+		{
+			byte[] frame = new byte[8 + 4996];
+			Encoding.ASCII.GetBytes("0004996").CopyTo(frame, 1);
+			for (int i = 8; i < frame.Length; i++)
+				frame[i] = (byte) ('a' + i % 26);
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			Task t = Task.Run(() => {
+				using (TcpClient c = l.AcceptTcpClient())
+				{
+					c.GetStream().Read(new byte[88], 0, 88);
+					c.GetStream().Write(frame, 0, frame.Length);
+				}
+			});
+			WTSEConnect w = new WTSEConnect();
+			w.SetINetAddr("127.0.0.1");
+			w.SetPort(((IPEndPoint) l.LocalEndpoint).Port);
+			byte[] r = w.Connect(new byte[80]);
+			t.Wait();
+			l.Stop();
+			Assert.Equal(frame.Skip(8), r.Take(4996));
 		}
 
 		[Fact]

@@ -19,7 +19,7 @@ namespace Wts.Connect
 		public int Diff()
 		{
 			System.TimeSpan diff = new System.TimeSpan(System.DateTime.Now.Ticks - m_last.Ticks);
-			return diff.Minutes;
+			return (int) diff.TotalMinutes;
 		}
 	}
 	/// <summary>
@@ -120,7 +120,7 @@ namespace Wts.Connect
 			string sLen;
 			byte [] btRes = new byte [nPacketSize];
 
-			while (nLen > nAll)
+			while (nLen + HEADER_SIZE > nAll)
 			{
 				if (nPacketSize == 0) break;
 				nRead = stream.Read(btRes, nAll, nPacketSize);
@@ -131,7 +131,7 @@ namespace Wts.Connect
 				if (bFirst)		// Första läsningen, ta blocklängden!
 				{
 					byte [] btLen = new byte [25];
-					Wts.MemOp.PackStruct.MemCopy(btRes, 1, btLen, 0, HEADER_SIZE);
+					Wts.MemOp.PackStruct.MemCopy(btRes, 1, btLen, 0, HEADER_SIZE - 1);
 					for (int i=0; i<btLen.Length; i++) if (btLen[i] < '0' || btLen[i] > '9') btLen[i] = 0x00; // Ta bort dirt.
 					sLen = Wts.MemOp.CvtAnsiToString.ToText(btLen);
 					nLen = System.Convert.ToInt32(sLen);
@@ -282,10 +282,11 @@ namespace Wts.Connect
 			byte [] btResult = null;
 			byte [] btReTrans;
 			int nRecv = 0;
+			TcpClient client = null;
 
 			try
 			{
-				TcpClient client = new TcpClient(m_sServer, m_nPort);
+				client = new TcpClient(m_sServer, m_nPort);
 				nStatus++;
 				Boolean MoarBlocks = true;
 				do
@@ -329,6 +330,10 @@ namespace Wts.Connect
 			{
 				MakeErr(-1, e.Message, m_sServer, m_nPort);
 			}
+			finally
+			{
+				if (client != null) client.Close();
+			}
 
 			if (nStatus == 0 && btResult != null)
 				return RemoveHeader(btResult, nRecv);	// Vi ska inte ha med headern!
@@ -363,10 +368,11 @@ namespace Wts.Connect
 		{
 			int nRetPort = -1;
 			int nStatus=1;
+			TcpClient client = null;
 			try
 			{
 				Int32 port = nPort;
-				TcpClient client = new TcpClient(server, port);
+				client = new TcpClient(server, port);
 
 				// Always send and recv as 10 bytes.
 				Int32 nSend = 10;
@@ -397,6 +403,15 @@ namespace Wts.Connect
 			{
 				// We end up here if some crash or whatever happends.
 				MakeErr(nStatus, string.Format("{0} (Socketfel:{1})", e.Message, e.ErrorCode), server, nPort);
+			}
+			catch (System.Exception e)
+			{
+				// Ett svar som inte är ett portnummer, eller ett läsfel.
+				MakeErr(nStatus, e.Message, server, nPort);
+			}
+			finally
+			{
+				if (client != null) client.Close();
 			}
 			return nRetPort;
 		}
