@@ -265,13 +265,13 @@ namespace Mobile {
 						Form1.Controls.Add(imageX);
 						controls[i].image = imageX;
 						break;
-					case (int) CtrlType.CT_BOLDTEXT:
-					case (int) CtrlType.CT_PASSWATTERDOWN:
+					case (int) CtrlType.CT_EDIT:
+					case (int) CtrlType.CT_MULTILINE_EDIT:
 						TextBox textX = new TextBox();
 						textX.EnableViewState = false;
 						textX.Text = CvtAnsiToString.StripCRLF(controls[i].sText);
 						textX.BreakAfter = ((controls[i].dwFlags1 & (int) ControlFlag.CF1_NO_BREAK) != (int) ControlFlag.CF1_NO_BREAK);
-						if ( controls[i].nType != (int) CtrlType.CT_PASSWATTERDOWN )
+						if ( controls[i].nType != (int) CtrlType.CT_MULTILINE_EDIT )
 							textX.Size = controls[i].Width / 8;
 						else 
 						if ( System.Web.UI.MobileControls.Adapters.HtmlPageAdapter.DeviceQualifies(System.Web.HttpContext.Current ))
@@ -546,8 +546,8 @@ namespace Mobile {
 		private bool CompareControlData() {
 			for ( int i=0; i<m_controls.Length; i++ ) {
 				switch ( m_controls[i].nType ) {
-				case (int) CtrlType.CT_BOLDTEXT:
-				case (int) CtrlType.CT_PASSWATTERDOWN:
+				case (int) CtrlType.CT_EDIT:
+				case (int) CtrlType.CT_MULTILINE_EDIT:
 					if ( m_controls[i].t.Text != m_controls[i].sText ) {
 						m_controls[i].bModified = true;
 						m_controls[i].sText = m_controls[i].t.Text;
@@ -687,8 +687,8 @@ namespace Mobile {
 						m_controls[iSlot].pb.Text = SplitText(m_controls[iSlot].sText, 2);
 					}
 					break;
-				case (int) CtrlType.CT_BOLDTEXT:
-				case (int) CtrlType.CT_PASSWATTERDOWN:
+				case (int) CtrlType.CT_EDIT:
+				case (int) CtrlType.CT_MULTILINE_EDIT:
 					m_controls[iSlot].t.Text = m_controls[iSlot].sText;
 					break;
 				case (int) CtrlType.CT_CHECKBOX:
@@ -738,8 +738,8 @@ namespace Mobile {
 				bVisible = true;
 			
 			switch ( m_controls[iSlot].nType ) {
-				case (int) CtrlType.CT_BOLDTEXT:
-				case (int) CtrlType.CT_PASSWATTERDOWN:
+				case (int) CtrlType.CT_EDIT:
+				case (int) CtrlType.CT_MULTILINE_EDIT:
 					HandleIntype(m_controls[iSlot], cd.intype);
 					break;
 				case (int) CtrlType.CT_CHECKBOX:
@@ -786,8 +786,8 @@ namespace Mobile {
 				case (int) CtrlType.CT_OWNERDRAWBUTTON:
 					m_controls[iSlot].pb.Visible = bVisible;
 					break;
-				case (int) CtrlType.CT_BOLDTEXT:
-				case (int) CtrlType.CT_PASSWATTERDOWN:
+				case (int) CtrlType.CT_EDIT:
+				case (int) CtrlType.CT_MULTILINE_EDIT:
 					m_controls[iSlot].t.Visible = bVisible;
 					break;
 				case (int) CtrlType.CT_LISTBOX:

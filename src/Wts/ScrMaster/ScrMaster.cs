@@ -9,8 +9,8 @@ namespace Wts.ScrMaster
 	internal enum CtrlType
 	{
 		CT_LABEL = Generic.FM_TYPE_TEXT,
-		CT_BOLDTEXT = Generic.FM_TYPE_DATA,			// Inmatningsfält, en rad
-		CT_PASSWATTERDOWN = Generic.FM_TYPE_EDITM,	// Inmatningsfält, flera rader
+		CT_EDIT = Generic.FM_TYPE_DATA,			// Inmatningsfält, en rad
+		CT_MULTILINE_EDIT = Generic.FM_TYPE_EDITM,	// Inmatningsfält, flera rader
 		CT_IMAGE = Generic.FM_TYPE_BITMAP,
 		CT_OWNERDRAWBUTTON = Generic.FM_TYPE_BITM3D,
 		CT_PUSHBUTTON = Generic.FM_TYPE_PUSH,
