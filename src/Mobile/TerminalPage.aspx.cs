@@ -192,7 +192,7 @@ namespace Mobile {
 								pbX.Format = CommandFormat.Link;
 								pbX.BreakAfter = ((controls[i].dwFlags1 & (int) ControlFlag.CF1_NO_BREAK) != (int) ControlFlag.CF1_NO_BREAK);
 								pbX.Click += new EventHandler(ButtonX_Click);
-								controls[i].pb = pbX;
+								controls[i].CommandButton = pbX;
 								if ( (controls[i].dwFlags1 & (int) ControlFlag.CF1_ATTRIB_RIGHT) == (int) ControlFlag.CF1_ATTRIB_RIGHT )
 									 pbX.Alignment = Alignment.Right;
 								if ( (controls[i].dwFlags1 & (int) ControlFlag.CF1_ATTRIB_CENTER ) == (int) ControlFlag.CF1_ATTRIB_CENTER)
@@ -226,7 +226,7 @@ namespace Mobile {
 							textv.BackColor = GetColor(controls[i], false, textv.BackColor);
 							HandleFont(controls[i], textv.Font);
 							Form1.Controls.Add(textv);
-							controls[i].tv = textv;
+							controls[i].TextViewControl = textv;
 							if ( (controls[i].dwFlags1 & (int) ControlFlag.CF1_ATTRIB_RIGHT) == (int) ControlFlag.CF1_ATTRIB_RIGHT )
 									 textv.Alignment = Alignment.Right;
 							if ( (controls[i].dwFlags1 & (int) ControlFlag.CF1_ATTRIB_CENTER ) == (int) ControlFlag.CF1_ATTRIB_CENTER)
@@ -240,7 +240,7 @@ namespace Mobile {
 							labelX.BackColor = GetColor(controls[i], false, labelX.BackColor);
 							HandleFont(controls[i], labelX.Font);
 							Form1.Controls.Add(labelX);
-							controls[i].l = labelX;
+							controls[i].LabelControl = labelX;
 							if ( (controls[i].dwFlags1 & (int) ControlFlag.CF1_ATTRIB_RIGHT) == (int) ControlFlag.CF1_ATTRIB_RIGHT )
 									 labelX.Alignment = Alignment.Right;
 							if ( (controls[i].dwFlags1 & (int) ControlFlag.CF1_ATTRIB_CENTER ) == (int) ControlFlag.CF1_ATTRIB_CENTER)
@@ -286,7 +286,7 @@ namespace Mobile {
 						if ( (controls[i].dwFlags1 & (int) ControlFlag.CF1_ATTRIB_CENTER ) == (int) ControlFlag.CF1_ATTRIB_CENTER)
 								 textX.Alignment = Alignment.Center;
 						Form1.Controls.Add(textX);
-						controls[i].t = textX;
+						controls[i].TextBoxControl = textX;
 						GetCookie(controls[i]);
 						break;
 					case (int) CtrlType.CT_DROP_DOWN_LIST:
@@ -330,7 +330,7 @@ namespace Mobile {
 							buttonX.Click += new EventHandler(ButtonX_Click);
 							HandleFont(controls[i], buttonX.Font);
 							Form1.Controls.Add(buttonX);
-							controls[i].pb = buttonX;
+							controls[i].CommandButton = buttonX;
 						}
 						break;
 
@@ -459,12 +459,12 @@ namespace Mobile {
 
 		private void HandleIntype(WtsControl c, short intype) {
 			if ( (intype & (int) TypeStandard.ITYPE_NUMERIC ) == (int) TypeStandard.ITYPE_NUMERIC )
-				c.t.Numeric = true;
+				c.TextBoxControl.Numeric = true;
 			else
-				c.t.Numeric = false;
+				c.TextBoxControl.Numeric = false;
 			int nMaxLen = ((intype & 0x3FFF) >> 4);
 			if (nMaxLen > 0)
-				c.t.MaxLength = nMaxLen;
+				c.TextBoxControl.MaxLength = nMaxLen;
 		}
 
 		private System.Drawing.Color GetColor(WtsControl c, bool bForeColor, System.Drawing.Color def) {
@@ -525,7 +525,7 @@ namespace Mobile {
 			if (c.nCtrlID >= 10000){
 				String sCookieName = MakeCookieID(c);
 				if (sCookieName.Length > 0){
-					Response.Cookies[sCookieName].Value = c.t.Text;
+					Response.Cookies[sCookieName].Value = c.TextBoxControl.Text;
 					Response.Cookies[sCookieName].Expires = DateTime.Now.AddDays(30);
 				}
 			}
@@ -537,7 +537,7 @@ namespace Mobile {
 				if (sCookieName.Length > 0){
 					if ( Request.Cookies[sCookieName] != null ){
 						String val = Request.Cookies[sCookieName].Value;
-						c.t.Text = val;
+						c.TextBoxControl.Text = val;
 					}
 				}
 			}
@@ -548,10 +548,10 @@ namespace Mobile {
 				switch ( m_controls[i].nType ) {
 				case (int) CtrlType.CT_EDIT:
 				case (int) CtrlType.CT_MULTILINE_EDIT:
-					if ( m_controls[i].t.Text != m_controls[i].sText ) {
+					if ( m_controls[i].TextBoxControl.Text != m_controls[i].sText ) {
 						m_controls[i].bModified = true;
-						m_controls[i].sText = m_controls[i].t.Text;
-						m_controls[i].nTextOffset = AddControlData(m_controls[i].t.Text);
+						m_controls[i].sText = m_controls[i].TextBoxControl.Text;
+						m_controls[i].nTextOffset = AddControlData(m_controls[i].TextBoxControl.Text);
 						SaveCookie(m_controls[i]);
 					}
 					break;
@@ -667,29 +667,29 @@ namespace Mobile {
 							m_controls[iSlot].link.NavigateUrl = Server.HtmlEncode(SplitText(s, 2));
 						}
 						else 
-							m_controls[iSlot].pb.Text =m_controls[iSlot].sText;
+							m_controls[iSlot].CommandButton.Text =m_controls[iSlot].sText;
 					} else if (( m_controls[iSlot].dwFlags1 & (int) ControlFlag.CF1_PHONE_CALL) == (int) ControlFlag.CF1_PHONE_CALL) {
 						if ( ValidatePhone(m_controls[iSlot].sText).Length > 0 )
 							m_controls[iSlot].phone.PhoneNumber = ValidatePhone(m_controls[iSlot].sText);
 						else 
 							m_controls[iSlot].phone.Visible = false;
 					} else if (( m_controls[iSlot].dwFlags1 & (int) ControlFlag.CF1_IS_TEXTVIEW) == (int) ControlFlag.CF1_IS_TEXTVIEW) {
-						m_controls[iSlot].tv.Text = m_controls[iSlot].sText;
+						m_controls[iSlot].TextViewControl.Text = m_controls[iSlot].sText;
 					}
 					else
-						m_controls[iSlot].l.Text = m_controls[iSlot].sText;
+						m_controls[iSlot].LabelControl.Text = m_controls[iSlot].sText;
 					break;
 				case (int) CtrlType.CT_PUSHBUTTON:
 				case (int) CtrlType.CT_OWNERDRAWBUTTON:
-					m_controls[iSlot].pb.Text = m_controls[iSlot].sText;
+					m_controls[iSlot].CommandButton.Text = m_controls[iSlot].sText;
 					if ( m_controls[iSlot].nType == (int) CtrlType.CT_OWNERDRAWBUTTON ) {
-						m_controls[iSlot].pb.ImageUrl = SplitText(m_controls[iSlot].sText, 1);
-						m_controls[iSlot].pb.Text = SplitText(m_controls[iSlot].sText, 2);
+						m_controls[iSlot].CommandButton.ImageUrl = SplitText(m_controls[iSlot].sText, 1);
+						m_controls[iSlot].CommandButton.Text = SplitText(m_controls[iSlot].sText, 2);
 					}
 					break;
 				case (int) CtrlType.CT_EDIT:
 				case (int) CtrlType.CT_MULTILINE_EDIT:
-					m_controls[iSlot].t.Text = m_controls[iSlot].sText;
+					m_controls[iSlot].TextBoxControl.Text = m_controls[iSlot].sText;
 					break;
 				case (int) CtrlType.CT_CHECKBOX:
 					m_controls[iSlot].check.Items[0].Text = m_controls[iSlot].sText;
@@ -764,7 +764,7 @@ namespace Mobile {
 						if ( (m_controls[iSlot].dwFlags1 & (int) ControlFlag.CF1_LINK_BUTTON ) == (int) ControlFlag.CF1_LINK_BUTTON )
 							m_controls[iSlot].link.Visible = bVisible;
 						else
-							m_controls[iSlot].pb.Visible = bVisible;
+							m_controls[iSlot].CommandButton.Visible = bVisible;
 					}
 					else
 					if ( (m_controls[iSlot].dwFlags1 & (int) ControlFlag.CF1_PHONE_CALL) == (int) ControlFlag.CF1_PHONE_CALL) {
@@ -775,20 +775,20 @@ namespace Mobile {
 					}
 					else
 					if ( (m_controls[iSlot].dwFlags1 & (int) ControlFlag.CF1_IS_TEXTVIEW ) == (int) ControlFlag.CF1_IS_TEXTVIEW )
-						m_controls[iSlot].tv.Visible = bVisible;
+						m_controls[iSlot].TextViewControl.Visible = bVisible;
 					else
-						m_controls[iSlot].l.Visible = bVisible;
+						m_controls[iSlot].LabelControl.Visible = bVisible;
 					break;
 				case (int) CtrlType.CT_IMAGE:
 					m_controls[iSlot].image.Visible = bVisible;
 					break;
 				case (int) CtrlType.CT_PUSHBUTTON:
 				case (int) CtrlType.CT_OWNERDRAWBUTTON:
-					m_controls[iSlot].pb.Visible = bVisible;
+					m_controls[iSlot].CommandButton.Visible = bVisible;
 					break;
 				case (int) CtrlType.CT_EDIT:
 				case (int) CtrlType.CT_MULTILINE_EDIT:
-					m_controls[iSlot].t.Visible = bVisible;
+					m_controls[iSlot].TextBoxControl.Visible = bVisible;
 					break;
 				case (int) CtrlType.CT_LISTBOX:
 					m_controls[iSlot].list.Visible = bVisible;
@@ -1196,7 +1196,7 @@ namespace Mobile {
 
 		private void ButtonX_Click(object sender, System.EventArgs e) {
 			for ( int i=0; i<m_controls.Length; i++ ) {
-				if ( m_controls[i].pb == sender ) {
+				if ( m_controls[i].CommandButton == sender ) {
 					ExecuteEvent(WM_COMMAND, m_controls[i].nCtrlID, 1);
 					break;
 				}
@@ -1205,7 +1205,7 @@ namespace Mobile {
 
 		private void LinkX_ServerClick(object sender, System.EventArgs e) {
 			for ( int i=0; i<m_controls.Length; i++ ) {
-				if ( m_controls[i].pb == sender ) {
+				if ( m_controls[i].CommandButton == sender ) {
 					ExecuteEvent(WM_COMMAND, m_controls[i].nCtrlID, 1);
 					break;
 				}

@@ -30,10 +30,10 @@ namespace Wts.Structs
 		public int nCurSel = -1;
 
 		// pekare efter mobilspecifika kontroller
-		public TextBox t;
-		public Label l;
-		public TextView tv;
-		public Command pb;
+		public TextBox TextBoxControl;
+		public Label LabelControl;
+		public TextView TextViewControl;
+		public Command CommandButton;
 		public List list;
 		public Image image;
 		public PhoneCall phone;
