@@ -150,8 +150,8 @@ namespace Wts.Connect
 
 		private string ExtractTargetName(Wts.Structs.ProtoFld pRes, byte [] btResult)
 		{
-			byte [] btFile = new byte [260];
-			Wts.MemOp.PackStruct.MemCopy(btResult, 88, btFile, 0, 260);
+			byte [] btFile = new byte [Wts.Structs.BootDesc.MAX_PATH];
+			Wts.MemOp.PackStruct.MemCopy(btResult, 88, btFile, 0, Wts.Structs.BootDesc.MAX_PATH);
 			return Wts.MemOp.CvtAnsiToString.ToText(btFile);
 		}
 
@@ -193,7 +193,7 @@ namespace Wts.Connect
 		}
 		private byte [] PutFile(Wts.Structs.ProtoFld pRes, byte [] btResult)
 		{
-			byte [] btAns = new byte [80 + 260];
+			byte [] btAns = new byte [Wts.Structs.ProtoFld.STRUCT_SIZE + Wts.Structs.BootDesc.MAX_PATH];
 			string path = System.Web.HttpContext.Current.Server.MapPath(null);
 			string target = "";
 
@@ -220,7 +220,7 @@ namespace Wts.Connect
 					try
 					{
 						fs = System.IO.File.Create(target);
-						fs.Write(btResult, 80+4+4+260, nSize);
+						fs.Write(btResult, Wts.Structs.ProtoFld.STRUCT_SIZE + 4 + 4 + Wts.Structs.BootDesc.MAX_PATH, nSize);
 						fs.Close();
 						pAns.nCtrlCurr = 0;         // Lyckat anrop !
 					}
@@ -247,8 +247,8 @@ namespace Wts.Connect
 
 			Wts.MemOp.PackStruct.MemCopy(Wts.MemOp.CvtAnsiToString.ToBytes(target.ToCharArray()), 0, btTarget, 0, target.Length);
 
-			Wts.MemOp.PackStruct.MemCopy(btProtoFld, 0, btAns, 0, 80);
-			Wts.MemOp.PackStruct.MemCopy(btTarget, 0, btAns, 80, btTarget.Length);
+			Wts.MemOp.PackStruct.MemCopy(btProtoFld, 0, btAns, 0, Wts.Structs.ProtoFld.STRUCT_SIZE);
+			Wts.MemOp.PackStruct.MemCopy(btTarget, 0, btAns, Wts.Structs.ProtoFld.STRUCT_SIZE, btTarget.Length);
 
 			Mobile.TerminalPage.AddTempFile(target);
 
@@ -260,13 +260,12 @@ namespace Wts.Connect
 		{
 			Wts.Structs.ProtoFld pRes = new Wts.Structs.ProtoFld();
 			pRes.FromByte(btResult);
-			if (pRes.nOpCode == 29)
+			if (pRes.nOpCode == Wts.Structs.Generic.WTSE_SYSTEM_ERROR)
 			{
 				m_sError = string.Format("{0}/{1}/{2}", pRes.nCtrlCurr, pRes.nCtrlNext, pRes.nCtrlPrev);
-				System.Exception e = new Exception(m_sError);
-				throw e;
+				throw new Exception(m_sError);
 			}
-			else if (pRes.nOpCode == 14) return PutFile(pRes, btResult);
+			else if (pRes.nOpCode == Wts.Structs.ProtoFld.CODE_PUTFILE) return PutFile(pRes, btResult);
 
 			return null;
 		}
@@ -288,7 +287,7 @@ namespace Wts.Connect
 			{
 				client = new TcpClient(m_sServer, m_nPort);
 				nStatus++;
-				Boolean MoarBlocks = true;
+				Boolean bMoreBlocks = true;
 				do
 				{
 					btReTrans = AddHeader(btSend);
@@ -308,11 +307,11 @@ namespace Wts.Connect
 							Mobile.TerminalPage.LogString("********* handleblockcall *********");
 							btSend = this.HandleBlockCall(RemoveHeader(btResult, nRecv));
 						} else
-							MoarBlocks = false;
+							bMoreBlocks = false;
 					} else
-						MoarBlocks = false;
+						bMoreBlocks = false;
 
-				} while (MoarBlocks);
+				} while (bMoreBlocks);
 
 				nStatus = 0;
 				m_wtstime.SetTime();
@@ -320,7 +319,7 @@ namespace Wts.Connect
 			}
 			catch (System.Net.Sockets.SocketException e)
 			{
-				if (m_wtstime.Diff() >=20)
+				if (m_wtstime.Diff() >= Wts.Structs.Generic.WTS_CONNECTION_TIMEOUT)
 						MakeErr(nStatus, "Du är automatiskt utloggad.", m_sServer, m_nPort);
 				else
 						MakeErr(nStatus, string.Format("{0} (Socketfel:{1})", e.Message, e.ErrorCode), m_sServer, m_nPort);
@@ -371,8 +370,7 @@ namespace Wts.Connect
 			TcpClient client = null;
 			try
 			{
-				Int32 port = nPort;
-				client = new TcpClient(server, port);
+				client = new TcpClient(server, nPort);
 
 				// Always send and recv as 10 bytes.
 				Int32 nSend = 10;
@@ -461,10 +459,8 @@ namespace Wts.Connect
 			bd.dwFlags = 74;
 			if (bLargeDevice) bd.dwFlags |= 16;
 
-			string sUser = "?";
-			bd.szUserName = sUser.ToCharArray();
-			sUser = "*wap*";
-			bd.szPasswd = sUser.ToCharArray();
+			bd.szUserName = "?".ToCharArray();
+			bd.szPasswd = "*wap*".ToCharArray();
 			bd.szParams = sParams.ToCharArray();
 
 			sParams = System.Web.HttpContext.Current.Request.ServerVariables["HTTP_USER_AGENT"];
@@ -478,8 +474,8 @@ namespace Wts.Connect
 			bd.szRemoteInf1 = sParams.ToCharArray();
 			bd.szRemoteInf2 = sRemoteAdr.ToCharArray();
 
-			pf.nOpCode = 1;
-			pf.nUnionVar = 80; // Skall alltid vara 80.
+			pf.nOpCode = Wts.Structs.ProtoFld.CODE_BOOT;
+			pf.nUnionVar = Wts.Structs.ProtoFld.STRUCT_SIZE; // Skall alltid vara 80.
 
 			// Initiera converter
 			Wts.MemOp.PackStruct pconv = new Wts.MemOp.PackStruct();
@@ -509,7 +505,7 @@ namespace Wts.Connect
 		public bool DisConnect()
 		{
 			Wts.Structs.ProtoFld pf = new Wts.Structs.ProtoFld();
-			pf.nOpCode = 2;
+			pf.nOpCode = Wts.Structs.ProtoFld.CODE_QUIT;
 
 			// Initiera converter
 			Wts.MemOp.PackStruct pconv = new Wts.MemOp.PackStruct();
@@ -539,8 +535,8 @@ namespace Wts.Connect
 			Wts.Structs.ProtoFld pf = new Wts.Structs.ProtoFld();
 			Wts.Structs.LoadDesc ld = new Wts.Structs.LoadDesc();
 
-			pf.nOpCode = 3;
-			pf.nUnionVar = 80; // Skall alltid vara 80.
+			pf.nOpCode = Wts.Structs.ProtoFld.CODE_LOADDLG;
+			pf.nUnionVar = Wts.Structs.ProtoFld.STRUCT_SIZE; // Skall alltid vara 80.
 			ld.szProgram = sForm.ToCharArray();
 			ld.szArg = sArgs.ToCharArray();
 			ld.dwFlags = dwFlags;
