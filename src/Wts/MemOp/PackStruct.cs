@@ -63,53 +63,45 @@ namespace Wts.MemOp
 
 		public Byte[] MakeBootPacket(Structs.ProtoFld p, Structs.BootDesc b)
 		{
-			Byte[] o = new Byte[1198];
+			Byte[] o = new Byte[Structs.ProtoFld.STRUCT_SIZE + Structs.BootDesc.STRUCT_SIZE];
 			Byte[] pd = p.ToByte();
 			Byte[] bd = b.ToByte();
-			MemCopy(pd, 0, o, 0, 80);
-			MemCopy(bd, 0 , o, 80, 1118);
+			MemCopy(pd, 0, o, 0, Structs.ProtoFld.STRUCT_SIZE);
+			MemCopy(bd, 0 , o, Structs.ProtoFld.STRUCT_SIZE, Structs.BootDesc.STRUCT_SIZE);
 			return o;
 		}
 
 		public Byte[] MakeDisconnectPacket(Structs.ProtoFld p)
 		{
-			Byte[] o = new Byte[80];
+			Byte[] o = new Byte[Structs.ProtoFld.STRUCT_SIZE];
 			Byte[] pd = p.ToByte();
-			MemCopy(pd, 0, o, 0, 80);
+			MemCopy(pd, 0, o, 0, Structs.ProtoFld.STRUCT_SIZE);
 			return o;
 		}
 
 		public int MAKELONG(ushort nLow, ushort nHigh)
 		{
-			int r = nLow | (nHigh << 16);
-			return r;
+			return nLow | (nHigh << 16);
 		}
 
 		public static Byte GetRValue(UInt64 rgb)
 		{
-			Byte rt;
-			rt = (Byte)(rgb);
-			return rt;
+			return (Byte)(rgb);
 		}
 
 		public static Byte GetGValue(UInt64 rgb)
 		{
-			Byte rt;
-			rt = (Byte)((UInt16)(rgb) >> 8);
-			return rt;
+			return (Byte)(rgb >> 8);
 		}
 	
 		public static Byte GetBValue(UInt64 rgb)
 		{
-			Byte rt;
-			rt = (Byte)((UInt16)(rgb >> 16));
-			return rt;
+			return (Byte)(rgb >> 16);
 		}
 
 		public static UInt16 HIWORD(UInt32 nValue)
 		{
-			UInt16 r = (UInt16) (nValue >> 16);
-			return r;
+			return (UInt16) (nValue >> 16);
 		}
 
 
@@ -207,14 +199,14 @@ namespace Wts.MemOp
 			return p;
 		}
 
-		public Structs.WtsFont[] GetFonts(Structs.ProtoFld krp, Byte[] btResult)
+		public Structs.WtsFont[] GetFonts(Structs.ProtoFld pf, Byte[] btResult)
 		{
-			Structs.WtsFont[] w = new Structs.WtsFont[krp.nFonts];
+			Structs.WtsFont[] w = new Structs.WtsFont[pf.nFonts];
 			Byte[] b = new Byte[Structs.WtsFont.STRUCT_SIZE];
 			int pos = 0;
-			for (int i = 0; i < krp.nFonts; i++)
+			for (int i = 0; i < pf.nFonts; i++)
 			{
-				MemCopy(btResult, krp.nOffsetFonts + pos, b, 0, Structs.WtsFont.STRUCT_SIZE);
+				MemCopy(btResult, pf.nOffsetFonts + pos, b, 0, Structs.WtsFont.STRUCT_SIZE);
 				Structs.WtsFont wf = new Structs.WtsFont();
 				wf.FromByte (b);
 				w[i] = wf;
@@ -223,40 +215,40 @@ namespace Wts.MemOp
 			return w;
 		}
 
-		public Structs.WtsColor[] GetColors(Structs.ProtoFld krp, Byte[] btResult)
+		public Structs.WtsColor[] GetColors(Structs.ProtoFld pf, Byte[] btResult)
 		{
-			Structs.WtsColor[] w = new Structs.WtsColor[krp.nColors];
+			Structs.WtsColor[] w = new Structs.WtsColor[pf.nColors];
 			Byte[] b = new Byte[Structs.WtsColor.STRUCT_SIZE];
 			int pos = 0;
-			for (int i = 0; i < krp.nColors; i++)
+			for (int i = 0; i < pf.nColors; i++)
 			{
-				MemCopy(btResult, krp.nOffsetColors + pos, b, 0, Structs.WtsColor.STRUCT_SIZE);
-				Structs.WtsColor wf = new Structs.WtsColor();
-				wf.FromByte (b);
-				w[i] = wf;
+				MemCopy(btResult, pf.nOffsetColors + pos, b, 0, Structs.WtsColor.STRUCT_SIZE);
+				Structs.WtsColor wc = new Structs.WtsColor();
+				wc.FromByte (b);
+				w[i] = wc;
 				pos += Structs.WtsColor.STRUCT_SIZE;
 			}
 			return w;
 		}
 
-		public Structs.WtsControl[] GetControls(Structs.ProtoFld krp, Byte[] btResult)
+		public Structs.WtsControl[] GetControls(Structs.ProtoFld pf, Byte[] btResult)
 		{
-			Structs.WtsControl[] w = new Structs.WtsControl[krp.nControls];
+			Structs.WtsControl[] w = new Structs.WtsControl[pf.nControls];
 			Byte[] b = new Byte[Structs.WtsControl.STRUCT_SIZE];
 			Byte[] cb = null;
 			int pos = 0;
-			int lclen = btResult.Length - krp.nOffsetTexts;
+			int lclen = btResult.Length - pf.nOffsetTexts;
 			if (lclen > 0)
 			{
 				cb = new Byte[lclen];
-				MemCopy(btResult, krp.nOffsetTexts, cb, 0,  lclen);
+				MemCopy(btResult, pf.nOffsetTexts, cb, 0,  lclen);
 			}
-			for (int i = 0; i < krp.nControls; i++)
+			for (int i = 0; i < pf.nControls; i++)
 			{
-				MemCopy(btResult, krp.nOffsetControls + pos, b, 0, Structs.WtsControl.STRUCT_SIZE);
-				Structs.WtsControl wf = new Structs.WtsControl();
-				wf.FromByte (b, cb);
-				w[i] = wf;
+				MemCopy(btResult, pf.nOffsetControls + pos, b, 0, Structs.WtsControl.STRUCT_SIZE);
+				Structs.WtsControl wc = new Structs.WtsControl();
+				wc.FromByte (b, cb);
+				w[i] = wc;
 				pos += Structs.WtsControl.STRUCT_SIZE;
 			}
 			return w;
@@ -272,8 +264,7 @@ namespace Wts.MemOp
 				fixed (Byte* bt = &btTexts[0])
 				{
 					int cnt, k;
-					int offs = 0;
-					offs += nTextOffset;
+					int offs = nTextOffset;
 					cnt = *(int*)(bt + offs);
 					offs += 4;
 					ret = new String[cnt];
@@ -283,11 +274,9 @@ namespace Wts.MemOp
 						int n = 0;
 						for (k = offs; ((k < btTexts.Length) && (bt[k] != 0)); k++)
 							n++;
-						String s;
 						Byte[] b = new Byte[n];
 						MemCopy(btTexts, offs, b, 0, n);
-						s = CvtAnsiToString.ToText(b);
-						ret[i] = s;
+						ret[i] = CvtAnsiToString.ToText(b);
 						offs += n + 1;
 					}
 				}
@@ -305,13 +294,12 @@ namespace Wts.MemOp
 				fixed (Byte* bt = &btTexts[0])
 				{
 					int cnt, k;
-					int offs = 0;
-					offs += nTextOffset;
+					int offs = nTextOffset;
 					// lägg förbi 4 byte med antal items
 					cnt = *(int*)(bt + offs);
 					offs += 4;
 					// lägg förbi 35 bytes med description default samt zero terminator
-					offs += 35;
+					offs += Structs.Generic.UNI_DESCRIPTION;
 					ret = new String[cnt];
 					for (int i = 0; i < cnt; i++)
 					{
@@ -319,11 +307,9 @@ namespace Wts.MemOp
 						int n = 0;
 						for (k = offs; ((k < btTexts.Length) && (bt[k] != 0)); k++)
 							n++;
-						String s;
 						Byte[] b = new Byte[n];
 						MemCopy(btTexts, offs, b, 0, n);
-						s = CvtAnsiToString.ToText(b);
-						ret[i] = s;
+						ret[i] = CvtAnsiToString.ToText(b);
 						offs += n + 1;
 					}
 				}

@@ -20,7 +20,7 @@ namespace Wts.Structs
 				int ix = 0;
 				ColorId = *(Int16*)(pb + ix);
 				ix += 2;
-				clr = (UInt64)(*(UInt32*)(pb + ix));
+				clr = *(UInt32*)(pb + ix);
 				ix += 4;
 
 				red = PackStruct.GetRValue(clr);
