@@ -20,12 +20,12 @@ namespace Mobile {
 		const string FILE_NAME = @"mobile.txt";
 		const string FILE_NAME_ERR = @"mobileerr.txt";
 
-		const int WM_INITDIALOG = 0x0110;
-		const int WM_COMMAND = 0x0111;
-		const int ONLINE_ERR = 29;
+		const int WM_INITDIALOG = Generic.WM_INITDIALOG;
+		const int WM_COMMAND = Generic.WM_COMMAND;
+		const int ONLINE_ERR = Generic.WTSE_SYSTEM_ERROR;
 		const int OP_CLOSEFORM = 2;
 		const int FF_STANDALONE = 0x1000;
-		const int CF1_IMAGE_LINK = 0x2000;
+		const int CF1_IMAGE_LINK = Generic.FLAGS_WANT_CLICK;
 
 		Connect	m_c;
 		protected System.Web.UI.MobileControls.Form Form1;
@@ -372,7 +372,7 @@ namespace Mobile {
 		}
 
 		private String SplitText(String sText, int nPart) {
-			int n = sText.IndexOf(Convert.ToChar(",")); // Check for BMP & ALT text
+			int n = sText.IndexOf(','); // Check for BMP & ALT text
 			if ( n < 0 )
 				if ( nPart == 1 )
 					return "";
@@ -430,7 +430,7 @@ namespace Mobile {
 					return font.sFamily;
 			}
 			else
-				sName = "Verdana";
+				sName = Generic.DEFAULT_FONT;
 			return sName;
 		}
 
@@ -642,7 +642,7 @@ namespace Mobile {
 			int lp;
 			PackStruct p = new PackStruct();
 			m_controls[iSlot].nCurSel = nIndex;
-			lp = p.MAKELONG((ushort) m_controls[iSlot].nCtrlID, 2);
+			lp = p.MAKELONG((ushort) m_controls[iSlot].nCtrlID, Generic.LBN_DBLCLK);
 			ExecuteEvent(WM_COMMAND, lp, 1);
 		}
 	
@@ -743,7 +743,7 @@ namespace Mobile {
 					HandleIntype(m_controls[iSlot], cd.intype);
 					break;
 				case (int) CtrlType.CT_CHECKBOX:
-					m_controls[iSlot].check.Items[0].Selected = ( PackStruct.HIWORD((uint)cd.dwState) == 1) ? true : false;
+					m_controls[iSlot].check.Items[0].Selected = PackStruct.HIWORD((uint)cd.dwState) == 1;
 					m_controls[iSlot].dwStateHigh = (short) PackStruct.HIWORD ((uint) cd.dwState);
 					break;
 				case (int) CtrlType.CT_DROP_DOWN_LIST:
@@ -755,8 +755,7 @@ namespace Mobile {
 		}
 
 		private void SetVisibleState(int iSlot) {
-			bool bVisible = true;
-			bVisible = GetParentVisible(iSlot, m_controls[iSlot].bVisible);
+			bool bVisible = GetParentVisible(iSlot, m_controls[iSlot].bVisible);
 
 			switch ( m_controls[iSlot].nType ) {
 				case (int) CtrlType.CT_LABEL:
@@ -826,9 +825,9 @@ namespace Mobile {
 			if (pf.nControls > 0) {
 				ControlData[] ctrls;
 				ctrls = p.ExtractControls(pf, btResult);
-				int nLen = btResult.Length-(pf.nOffsetControls + (20 * pf.nControls));
+				int nLen = btResult.Length-(pf.nOffsetControls + (ControlData.STRUCT_SIZE * pf.nControls));
 				Byte[] texts = new Byte[nLen];
-				PackStruct.MemCopy(btResult, pf.nOffsetControls + (20 * pf.nControls), texts, 0, nLen);
+				PackStruct.MemCopy(btResult, pf.nOffsetControls + (ControlData.STRUCT_SIZE * pf.nControls), texts, 0, nLen);
 				nRet = SetControlDataX(ctrls, texts);
 			}
 			return nRet;
@@ -1063,9 +1062,7 @@ namespace Mobile {
 		}
 
 		private void CheckImageClick() {
-			String sCheck;
-			String sVar = "bm";
-			sCheck = Request.QueryString[sVar];
+			String sCheck = Request.QueryString["bm"];
 			if ( sCheck != null ) {
 				sCheck = Server.HtmlEncode(sCheck);
 				int i=0;
@@ -1077,9 +1074,7 @@ namespace Mobile {
 		}
 
 		private int CheckScreenSize() {
-			String sSize;
-			String sVar = "ScreenSize";
-			sSize = Request.QueryString[sVar];
+			String sSize = Request.QueryString["ScreenSize"];
 			if ( sSize != null )
 				sSize = Server.HtmlEncode(sSize);
 			else {
@@ -1098,11 +1093,8 @@ namespace Mobile {
 		}
 
 		private void CheckQueryStringID() {
-			String sLogin, sPasswd;
-			String sVarLogin = "login";
-			String sVarPasswd = "passwd";
-			sLogin = Request.QueryString[sVarLogin];
-			sPasswd = Request.QueryString[sVarPasswd];
+			String sLogin = Request.QueryString["login"];
+			String sPasswd = Request.QueryString["passwd"];
 			if ( sLogin != null) {
 				sLogin = Server.HtmlEncode(sLogin);
 				Session ["LOGINID"] = sLogin;
