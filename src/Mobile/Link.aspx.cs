@@ -33,10 +33,7 @@ namespace Mobile
 
 		private void CheckLinkClick()
 		{
-			string strCtrlID;
-			String Key = "LID";
-
-			strCtrlID = Request.QueryString[Key];
+			string strCtrlID = Request.QueryString["LID"];
 			if (strCtrlID != null)
 			{
 				strCtrlID = Server.HtmlEncode(strCtrlID);	

@@ -43,9 +43,9 @@ namespace Mobile
 				TextView1.Text = "<BR> Systemfel "+Session["ERRORMSG"].ToString() + " har uppstått på servern <BR>";
 			else
 				TextView1.Text = "Okänt serverfel";
-			string s1 = Request.ServerVariables["SERVER_NAME"];
-			string s2 = Request.ServerVariables["URL"];
-			Link1.NavigateUrl = "http://"+s1+s2;
+			string sServerName = Request.ServerVariables["SERVER_NAME"];
+			string sURL = Request.ServerVariables["URL"];
+			Link1.NavigateUrl = "http://"+sServerName+sURL;
 
 		}
 	}

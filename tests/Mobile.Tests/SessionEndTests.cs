@@ -5,7 +5,7 @@ using Xunit;
 namespace Mobile.Tests
 {
 	/// <summary>
-	/// Sessionens slut (jobb 14): Monos sessionslager anropar aldrig Session_End vid timeout, så testet
+	/// Sessionens slut: Monos sessionslager anropar aldrig Session_End vid timeout, så testet
 	/// kör det som Global.Session_End kör, genom projektets egna klasser och mot den körande ersättningen.
 	/// </summary>
 	[Collection("Host")]
