@@ -442,8 +442,8 @@ namespace Wts.Connect
 		{
 
 			WTSSConnect cWTSS = new WTSSConnect();
-			int nPort2 = cWTSS.Connect(sServer, nPort);
-			if (nPort2 == -1)
+			int nWTSEPort = cWTSS.Connect(sServer, nPort);
+			if (nWTSEPort == -1)
 			{
 				m_sErrMsg = cWTSS.m_sError;
 				return -1;
@@ -451,7 +451,7 @@ namespace Wts.Connect
 			++m_nStatus;
 			m_cWTSE = new WTSEConnect();
 			m_cWTSE.SetINetAddr(sServer);
-			m_cWTSE.SetPort(nPort2);
+			m_cWTSE.SetPort(nWTSEPort);
 
 			Wts.Structs.BootDesc bd = new Wts.Structs.BootDesc();
 			Wts.Structs.ProtoFld pf = new Wts.Structs.ProtoFld();
@@ -489,7 +489,7 @@ namespace Wts.Connect
 			}
 			m_nStatus = 0;
 
-			return nPort2;
+			return nWTSEPort;
 		}
 
 		public void Attach(string sServer, int nPort)
